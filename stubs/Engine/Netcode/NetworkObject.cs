@@ -1,0 +1,63 @@
+// Stand-in for Unity Netcode's networked objects (Unity.Netcode.NetworkObject, NetworkBehaviour): the game
+// stand-in sets ids and owners; Spawn only registers the object in the manager's SpawnedObjects.
+using UnityEngine;
+
+namespace Unity.Netcode;
+
+public sealed class NetworkObject : MonoBehaviour
+{
+    public ulong NetworkObjectId { get; internal set; }
+    public ulong OwnerClientId { get; internal set; }
+    public bool IsSpawned { get; internal set; }
+
+    public void Spawn(bool destroyWithScene = false)
+    {
+        NetworkManager.Singleton.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+        IsSpawned = true;
+    }
+
+    public void Despawn(bool destroy = true)
+    {
+        Unregister();
+        if (destroy) Destroy(gameObject);
+    }
+
+    private void OnDestroy() => Unregister();
+
+    // A copy made by Instantiate is not spawned.
+    protected internal override void OnInstantiated()
+    {
+        base.OnInstantiated();
+        IsSpawned = false;
+    }
+
+    private void Unregister()
+    {
+        NetworkManager nm = NetworkManager.Singleton;
+        if (IsSpawned && nm != null && nm.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out NetworkObject o)
+            && ReferenceEquals(o, this))
+            nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+        IsSpawned = false;
+    }
+}
+
+public abstract class NetworkBehaviour : MonoBehaviour
+{
+    // The NetworkObject on this object or the nearest parent.
+    public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+    public NetworkManager NetworkManager => NetworkManager.Singleton;
+
+    public bool IsOwner
+    {
+        get
+        {
+            NetworkObject o = NetworkObject;
+            NetworkManager nm = NetworkManager;
+            return o != null && nm != null && o.OwnerClientId == nm.LocalClientId;
+        }
+    }
+
+    public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+}
