@@ -95,29 +95,40 @@ internal sealed class SpectatorVoices : MonoBehaviour
             _echo = source.GetComponent<AudioEchoFilter>();
             _high = source.GetComponent<AudioHighPassFilter>();
             _low = source.GetComponent<AudioLowPassFilter>();
-            Save();
+            // First sight: everything on the voice is the game's.
+            SaveFlags();
+            _highCut = _high != null ? _high.cutoffFrequency : 0f;
+            _lowCut = _low != null ? _low.cutoffFrequency : 0f;
         }
 
         public void Take()
         {
             // A voice that no longer shows exactly our values was set again by the game since the
-            // last frame, so what it shows now is the game's, to give back later.
-            if (!Ours()) Save();
+            // last frame, so its flags now are the game's. A cutoff is the game's whenever it differs
+            // from ours: the game never picks exactly 100 or 8000 Hz.
+            if (!Ours()) SaveFlags();
+            if (_high != null && _high.cutoffFrequency != HighPass) _highCut = _high.cutoffFrequency;
+            if (_low != null && _low.cutoffFrequency != LowPass) _lowCut = _low.cutoffFrequency;
             if (_reverb != null) _reverb.enabled = false;
             if (_echo != null) _echo.enabled = false;
             if (_high != null) { _high.enabled = true; _high.cutoffFrequency = HighPass; }
             if (_low != null) { _low.enabled = true; _low.cutoffFrequency = LowPass; }
         }
 
-        // Still exactly as we left it: the game's values go back. Otherwise the game has already
-        // written its own this frame, and they stand.
+        // The flags go back only while the whole voice is as we left it; otherwise the game has
+        // written its own since (a player who lives again), and they stand. A cutoff still at ours
+        // always goes back.
         public void Give()
         {
-            if (!Ours()) return;
-            if (_reverb != null) _reverb.enabled = _reverbOn;
-            if (_echo != null) _echo.enabled = _echoOn;
-            if (_high != null) { _high.enabled = _highOn; _high.cutoffFrequency = _highCut; }
-            if (_low != null) { _low.enabled = _lowOn; _low.cutoffFrequency = _lowCut; }
+            if (Ours())
+            {
+                if (_reverb != null) _reverb.enabled = _reverbOn;
+                if (_echo != null) _echo.enabled = _echoOn;
+                if (_high != null) _high.enabled = _highOn;
+                if (_low != null) _low.enabled = _lowOn;
+            }
+            if (_high != null && _high.cutoffFrequency == HighPass) _high.cutoffFrequency = _highCut;
+            if (_low != null && _low.cutoffFrequency == LowPass) _low.cutoffFrequency = _lowCut;
         }
 
         // A filter that is missing or destroyed counts as ours: there is nothing on it to keep.
@@ -126,12 +137,12 @@ internal sealed class SpectatorVoices : MonoBehaviour
             && (_high == null || _high.enabled && _high.cutoffFrequency == HighPass)
             && (_low == null || _low.enabled && _low.cutoffFrequency == LowPass);
 
-        private void Save()
+        private void SaveFlags()
         {
             if (_reverb != null) _reverbOn = _reverb.enabled;
             if (_echo != null) _echoOn = _echo.enabled;
-            if (_high != null) { _highOn = _high.enabled; _highCut = _high.cutoffFrequency; }
-            if (_low != null) { _lowOn = _low.enabled; _lowCut = _low.cutoffFrequency; }
+            if (_high != null) _highOn = _high.enabled;
+            if (_low != null) _lowOn = _low.enabled;
         }
     }
 }

@@ -68,7 +68,8 @@ internal sealed class GameProcess : IDisposable
         int from = Output.Length;
         Send(commands + "\nscreen");
         int start = WaitFor("== screen", from);
-        return Output.Substring(start, WaitFor("== end", start) - start);
+        int end = WaitFor("== end", start);
+        return Output.Substring(start, end - start);
     }
 
     // Plays a whole script and gives all the output once the game has quit.

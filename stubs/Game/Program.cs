@@ -49,7 +49,7 @@ internal static class Program
         for (int i = 0; join != 0 && nm.LocalClientId == 0 && i < 600; i++) Frames(1);
         Console.WriteLine("[Game] local client " + nm.LocalClientId);
 
-        //TMP if (args.Contains("--spectate-enemies")) Load(typeof(SpectateEnemy.Plugin));
+        if (args.Contains("--spectate-enemies")) Load(typeof(SpectateEnemy.Plugin));
         foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll"))
             foreach (Type t in Assembly.LoadFrom(dll).GetTypes())
                 if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null) Load(t);
