@@ -7,6 +7,10 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 
+// One game at a time (a test's own processes aside): games run to the clock, and a loaded machine would
+// slow their frames.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RefinedSpectating.Tests;
 
 internal sealed class GameProcess : IDisposable
