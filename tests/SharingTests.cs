@@ -13,7 +13,9 @@ namespace RefinedSpectating.Tests;
 public class SharingTests
 {
     // Watch body: kind 1 (player), player 3 (Evan), enemy 0, position 0,0,0.
+    // Message bodies (SpectateNet.WriteBody): kind, player slot, enemy id, position.
     private const string WatchEvan = "01" + "03000000" + "0000000000000000" + "000000000000000000000000";
+    private const string WatchNothing = "00" + "ffffffff" + "0000000000000000" + "000000000000000000000000";
 
     private static int FreePort()
     {
@@ -79,6 +81,14 @@ public class SharingTests
             Assert.Equal(2, Labels(s[0]));
             Assert.Equal(2, Labels(s[2]));
 
+            // Harmless mistakes: another format byte, and a relay claiming to come from client 1; taken,
+            // either would drop Carl's label at once.
+            host.Send("inject gardero.RefinedSpectating.Watch 1 02" + WatchNothing);
+            dana.Send("inject gardero.RefinedSpectating.WatchRelay 1 01" + "01000000" + WatchNothing);
+            s = Step("frames 20", host, dana);
+            Assert.Equal(2, Labels(s[0]));
+            Assert.Equal(2, Labels(s[1]));
+
             // Carl's game ends: his label stays for a while, then goes once 7 s have passed.
             carl.Kill();
             s = Step("seconds 3", host, dana);
@@ -87,24 +97,17 @@ public class SharingTests
             s = Step("seconds 5", host, dana);
             Assert.Equal(1, Labels(s[0]));
             Assert.Equal(1, Labels(s[1]));
-
-            // Harmless mistakes: another format byte, and a relay claiming to come from client 1.
-            host.Send("inject gardero.RefinedSpectating.Watch 1 02" + WatchEvan);
-            dana.Send("inject gardero.RefinedSpectating.WatchRelay 1 01" + "01000000" + WatchEvan);
+            // A client that has left speaks to no one.
+            host.Send("inject gardero.RefinedSpectating.Watch 1 01" + WatchEvan);
             s = Step("seconds 1", host, dana);
             Assert.Equal(1, Labels(s[0]));
             Assert.Equal(1, Labels(s[1]));
-            // The same message with the right format byte is taken, and the host relays it to Dana.
-            host.Send("inject gardero.RefinedSpectating.Watch 1 01" + WatchEvan);
-            s = Step("seconds 1", host, dana);
-            Assert.Equal(2, Labels(s[0]));
-            Assert.Equal(2, Labels(s[1]));
 
             // Alice goes to freecam: her labels fade, and so does Dana's label under Alice.
             host.Send("press <Keyboard>/v");
             s = Step("seconds 1", host, dana);
             Assert.Equal(0, Labels(s[0]));
-            Assert.Equal(1, Labels(s[1]));
+            Assert.Equal(0, Labels(s[1]));
         }
         finally { foreach (var g in games) g.Dispose(); }
     }

@@ -45,8 +45,6 @@ internal static class Program
         transport.SetConnectionData("127.0.0.1", join != 0 ? join : host);
         if (join != 0) nm.StartClient();
         else nm.StartHost();
-        // A client's local player is the slot of the id the host gives it.
-        for (int i = 0; join != 0 && nm.LocalClientId == 0 && i < 600; i++) Frames(1);
         Console.WriteLine("[Game] local client " + nm.LocalClientId);
 
         if (args.Contains("--spectate-enemies")) Load(typeof(SpectateEnemy.Plugin));
@@ -56,8 +54,9 @@ internal static class Program
         SceneManager.LoadScene("MainMenu");
 
         World.Build(nm.LocalClientId);
-        nm.OnClientConnectedCallback += id => Console.WriteLine("[Game] client " + id + " joined");
-        nm.OnClientDisconnectCallback += id => Console.WriteLine("[Game] client " + id + " left");
+        // The host's list of who plays which slot: a client's local player is the slot of its id.
+        nm.OnClientConnectedCallback += id => World.Round.ClientPlayerList[id] = (int)id;
+        nm.OnClientDisconnectCallback += id => World.Round.ClientPlayerList.Remove(id);
         SceneManager.LoadScene("SampleSceneRelay");
 
         string line;

@@ -95,7 +95,6 @@ internal static class World
             p.currentVoiceChatAudioSource = voice.GetComponent<AudioSource>();
         }
         Round.allPlayerScripts = players;
-        for (int i = 0; i < players.Length; i++) Round.ClientPlayerList[(ulong)i] = i;
         GameNetworkManager.Instance.localPlayerController = players[(int)localClient];
     }
 
