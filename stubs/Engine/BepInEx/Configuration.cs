@@ -194,10 +194,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 
 public abstract class AcceptableValueBase
 {
-    public Type ValueType { get; }
-
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
     public abstract object Clamp(object value);
     public abstract string ToDescriptionString();
 }
@@ -207,7 +203,7 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     public T MinValue { get; }
     public T MaxValue { get; }
 
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
         MinValue = minValue;
         MaxValue = maxValue;

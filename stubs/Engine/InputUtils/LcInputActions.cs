@@ -12,7 +12,6 @@ public class InputActionAttribute : Attribute
     public string KbmPath { get; }
     public string Name { get; set; }
     public string GamepadPath { get; set; }
-    public string ActionId { get; set; }
 
     public InputActionAttribute(string kbmPath) => KbmPath = kbmPath;
 }

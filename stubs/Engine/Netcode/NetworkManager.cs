@@ -34,8 +34,6 @@ public class NetworkManager : MonoBehaviour
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public bool IsListening { get; internal set; }
     public bool IsServer { get; private set; }
-    public bool IsClient { get; private set; }
-    public bool IsHost => IsServer && IsClient;
     public ulong LocalClientId { get; internal set; }
     // Host: itself and every connected client. Client: the host and itself.
     public IReadOnlyList<ulong> ConnectedClientsIds => clients;
@@ -79,7 +77,7 @@ public class NetworkManager : MonoBehaviour
     {
         CustomMessagingManager = new CustomMessagingManager(s);
         IsServer = server;
-        IsClient = IsListening = true;
+        IsListening = true;
         LocalClientId = s.LocalId;
         clients.Clear();
         clients.Add(ServerClientId);
@@ -92,7 +90,7 @@ public class NetworkManager : MonoBehaviour
     {
         CustomMessagingManager?.Session.Close();
         CustomMessagingManager = null;
-        IsListening = IsServer = IsClient = false;
+        IsListening = IsServer = false;
         LocalClientId = 0;
         clients.Clear();
         foreach (NetworkObject o in SpawnManager.SpawnedObjects.Values) o.IsSpawned = false;

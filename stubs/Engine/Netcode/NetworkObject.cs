@@ -16,12 +16,6 @@ public sealed class NetworkObject : MonoBehaviour
         IsSpawned = true;
     }
 
-    public void Despawn(bool destroy = true)
-    {
-        Unregister();
-        if (destroy) Destroy(gameObject);
-    }
-
     private void OnDestroy() => Unregister();
 
     // A copy made by Instantiate is not spawned.
@@ -57,7 +51,4 @@ public abstract class NetworkBehaviour : MonoBehaviour
         }
     }
 
-    public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 }

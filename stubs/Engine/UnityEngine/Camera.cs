@@ -9,7 +9,6 @@ public sealed class Camera : Behaviour
     internal const float ScreenWidth = 1920f, ScreenHeight = 1080f;
 
     public float fieldOfView { get; set; } = 60f;
-    public float nearClipPlane { get; set; } = 0.3f;
 }
 
 public enum LightType { Spot, Directional, Point }
@@ -19,7 +18,6 @@ public sealed class Light : Behaviour
     public LightType type { get; set; } = LightType.Point;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
-    public Color color { get; set; } = Color.white;
 }
 
 public class Animator : Behaviour { }

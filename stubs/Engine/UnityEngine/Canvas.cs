@@ -23,7 +23,6 @@ public sealed class RectTransform : Transform
     public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-    public Vector2 anchoredPosition { get; set; }
 
     // The sizeDelta rect around the pivot, through this transform into world space; order bottom-left,
     // top-left, top-right, bottom-right.

@@ -10,11 +10,9 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static partial class Application
@@ -32,9 +30,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = dt;
-            Time.deltaTime = dt * Time.timeScale;
+            Time.deltaTime = dt;
             Time.unscaledTime += dt;
-            Time.time += Time.deltaTime;
             Time.realtimeSinceStartup = Time.unscaledTime;
             Each(mb => { if (!mb._started) { mb._started = true; mb.Invoke("Start"); } mb.Invoke("Update"); });
             Each(mb => mb.Invoke("LateUpdate"));

@@ -20,8 +20,6 @@ public partial class Object
 
     public Object() => Live.Add(this);
 
-    internal bool IsDestroyed => _destroyed;
-
     // A destroyed object compares equal to null, as in Unity.
     public static bool operator ==(Object a, Object b)
     {
@@ -126,7 +124,6 @@ public partial class Object
 
     public static void DontDestroyOnLoad(Object target) { }
 
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object =>
         Live.OfType<T>().Where(o => o is not Component c || c.gameObject.activeInHierarchy).ToArray();
 }
@@ -225,7 +222,6 @@ public partial class Component : Object
 public partial class Behaviour : Component
 {
     public bool enabled { get; set; } = true;
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 
 public partial class MonoBehaviour : Behaviour
@@ -263,7 +259,6 @@ public partial class Transform : Component
     public Transform parent { get => _parent; set => SetParent(value, true); }
     public int childCount => _children.Count;
     public Transform GetChild(int index) => _children[index];
-    public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
 
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
@@ -311,6 +306,4 @@ public partial class Transform : Component
         Vector3 local = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
         return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 }

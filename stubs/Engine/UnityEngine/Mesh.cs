@@ -197,10 +197,7 @@ public class Material : Object
         _colors = new Dictionary<string, Color>(source._colors);
     }
 
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
     public void SetFloat(string name, float value) => _floats[name] = value;
-    public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
     public void SetColor(string name, Color value) => _colors[name] = value;
     public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
     // A property exists once a value has been set under its name.
