@@ -15,24 +15,6 @@ public sealed class NetworkObject : MonoBehaviour
         NetworkManager.Singleton.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
         IsSpawned = true;
     }
-
-    private void OnDestroy() => Unregister();
-
-    // A copy made by Instantiate is not spawned.
-    protected internal override void OnInstantiated()
-    {
-        base.OnInstantiated();
-        IsSpawned = false;
-    }
-
-    private void Unregister()
-    {
-        NetworkManager nm = NetworkManager.Singleton;
-        if (IsSpawned && nm != null && nm.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out NetworkObject o)
-            && ReferenceEquals(o, this))
-            nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-        IsSpawned = false;
-    }
 }
 
 public abstract class NetworkBehaviour : MonoBehaviour

@@ -27,31 +27,18 @@ public partial class Object
         return an || bn ? an && bn : ReferenceEquals(a, b);
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => o != null;
     public override bool Equals(object o) => o is Object other ? this == other : o is null && _destroyed;
     public override int GetHashCode() => base.GetHashCode();
     public override string ToString() => name;
 
-    // Lets a copied component give itself its own lists or arrays.
-    protected internal virtual void OnInstantiated() { }
-
     public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         (T)Copy(original, parent, worldPositionStays);
 
     private static Object Copy(Object original, Transform parent, bool worldPositionStays)
     {
         if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-        GameObject source = original is Component c ? c.gameObject : original as GameObject;
-        if (source == null)
-        {
-            Object plain = (Object)original.MemberwiseClone();
-            plain.name = original.name + "(Clone)";
-            Live.Add(plain);
-            plain.OnInstantiated();
-            return plain;
-        }
+        GameObject source = original is Component c ? c.gameObject : (GameObject)original;
         var map = new Dictionary<Object, Object>();
         GameObject copy = CopyTree(source, map);
         copy.name = source.name + "(Clone)";
@@ -66,7 +53,6 @@ public partial class Object
                         f.SetValue(comp, mapped);
         }
         if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
-        foreach (Object o in map.Values) if (o is Component k) k.OnInstantiated();
         foreach (Object o in map.Values) if (o is MonoBehaviour mb) mb.Invoke("Awake");
         return original is Component oc ? map[oc] : copy;
     }
@@ -138,7 +124,6 @@ public partial class GameObject : Object
     internal readonly List<Component> _components = new();
     internal bool _active = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
     public GameObject(string name, params Type[] components)
     {
@@ -148,7 +133,6 @@ public partial class GameObject : Object
     }
 
     public Transform transform => (Transform)_components[0];
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public bool activeSelf => _active;
     public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -177,7 +161,6 @@ public partial class GameObject : Object
     }
 
     public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
-    public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -209,10 +192,8 @@ public partial class Component : Object
     internal GameObject _gameObject;
     public GameObject gameObject => _gameObject;
     public Transform transform => _gameObject.transform;
-    public new string name { get => _gameObject.name; set => _gameObject.name = value; }
+    public new string name => _gameObject.name;
     public T GetComponent<T>() => _gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-    public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -256,11 +237,10 @@ public partial class Transform : Component
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent => _parent;
     public int childCount => _children.Count;
     public Transform GetChild(int index) => _children[index];
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         Vector3 pos = position, scale = lossyScale;
@@ -285,15 +265,13 @@ public partial class Transform : Component
         get => _parent != null ? _parent.rotation * localRotation : localRotation;
         set => localRotation = _parent != null ? Quaternion.Inverse(_parent.rotation) * value : value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, localScale) : localScale;
 
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward => rotation * Vector3.forward;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void LookAt(Transform target) => LookAt(target.position);
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
     public void LookAt(Vector3 worldPosition, Vector3 worldUp)
     {

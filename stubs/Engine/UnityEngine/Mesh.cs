@@ -13,7 +13,6 @@ public sealed class Mesh : Object
 
     public Bounds bounds { get; set; }
     public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
-    public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
     // Assigning triangles recalculates the bounds, as in Unity.
     public int[] triangles { get => (int[])_triangles.Clone(); set { _triangles = (int[])value.Clone(); RecalculateBounds(); } }
 
@@ -47,33 +46,16 @@ public sealed class Mesh : Object
 public sealed class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Renderer : Component
 {
     private Bounds? _bounds;
-    private bool _instanced;
 
     public bool enabled { get; set; } = true;
     public Material sharedMaterial { get; set; }
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
-
-    // The first read replaces the shared material with this renderer's own copy.
-    public Material material
-    {
-        get
-        {
-            if (!_instanced && sharedMaterial != null)
-            {
-                sharedMaterial = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                _instanced = true;
-            }
-            return sharedMaterial;
-        }
-        set { sharedMaterial = value; _instanced = true; }
-    }
 
     // World-space box: a set value, else the world AABB of the MeshFilter mesh's bounds corners, else an
     // empty box at the transform's position.
@@ -97,16 +79,13 @@ public class Renderer : Component
         }
         set => _bounds = value;
     }
-
-    // A copy makes its own material instance on first read, as a cloned Unity renderer does.
-    protected internal override void OnInstantiated() { base.OnInstantiated(); _instanced = false; }
 }
 
 public class MeshRenderer : Renderer { }
 
 public class SkinnedMeshRenderer : Renderer { }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere, Cube = 3 }
 
 public partial class GameObject
 {
@@ -150,9 +129,6 @@ public partial class GameObject
         var m = new Mesh { name = "Sphere" };
         m.SetVertices(v);
         m.SetTriangles(t, 0);
-        var n = m.vertices;
-        for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-        m.normals = n;
         return m;
     }
 
@@ -161,7 +137,6 @@ public partial class GameObject
     {
         var v = new List<Vector3>();
         var t = new List<int>();
-        var n = new List<Vector3>();
         Vector3[] dirs = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
         foreach (var d in dirs)
         {
@@ -169,13 +144,11 @@ public partial class GameObject
             Vector3 u = Mathf.Abs(d.y) > 0.5f ? Vector3.right : Vector3.up, w = Vector3.Cross(d, u);
             int s = v.Count;
             v.Add((d - u - w) * 0.5f); v.Add((d + u - w) * 0.5f); v.Add((d + u + w) * 0.5f); v.Add((d - u + w) * 0.5f);
-            n.Add(d); n.Add(d); n.Add(d); n.Add(d);
             t.Add(s); t.Add(s + 1); t.Add(s + 2); t.Add(s); t.Add(s + 2); t.Add(s + 3);
         }
         var m = new Mesh { name = "Cube" };
         m.SetVertices(v);
         m.SetTriangles(t, 0);
-        m.normals = n.ToArray();
         return m;
     }
 }
@@ -202,13 +175,6 @@ public class Material : Object
     public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default;
     // A property exists once a value has been set under its name.
     public bool HasProperty(string name) => _floats.ContainsKey(name) || _colors.ContainsKey(name);
-
-    protected internal override void OnInstantiated()
-    {
-        base.OnInstantiated();
-        _floats = new Dictionary<string, float>(_floats);
-        _colors = new Dictionary<string, Color>(_colors);
-    }
 }
 
 public sealed class Shader : Object

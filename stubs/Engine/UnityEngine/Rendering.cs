@@ -4,9 +4,9 @@ namespace UnityEngine.Rendering;
 
 using System.Collections.Generic;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
 
-public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always = 8 }
+public enum CompareFunction { Always = 8 }
 
 public class Volume : MonoBehaviour
 {
@@ -15,15 +15,14 @@ public class Volume : MonoBehaviour
     public bool isGlobal = true;
     public float priority;
     public float weight = 1f;
-    public VolumeProfile sharedProfile;
 
-    // This volume's own profile: the one set, else a copy of sharedProfile (or an empty one) made on first read.
+    // This volume's own profile: the one set, else an empty one made on first read.
     public VolumeProfile profile
     {
         get
         {
             if (_profile == null)
-                _profile = sharedProfile != null ? Object.Instantiate(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>();
+                _profile = ScriptableObject.CreateInstance<VolumeProfile>();
             return _profile;
         }
         set => _profile = value;
@@ -38,7 +37,6 @@ public sealed class VolumeProfile : ScriptableObject
     {
         if (Has<T>()) throw new System.InvalidOperationException("Component already exists in the volume");
         var c = CreateInstance<T>();
-        c.SetAllOverridesTo(overrides);
         components.Add(c);
         return c;
     }
@@ -52,74 +50,27 @@ public sealed class VolumeProfile : ScriptableObject
         component = null;
         return false;
     }
-
-    // A copied profile holds copies of the components.
-    protected internal override void OnInstantiated()
-    {
-        base.OnInstantiated();
-        components = components.ConvertAll(c => c != null ? Object.Instantiate(c) : null);
-    }
 }
 
-public class VolumeComponent : ScriptableObject
-{
-    public bool active = true;
+public class VolumeComponent : ScriptableObject { }
 
-    private IEnumerable<System.Reflection.FieldInfo> ParameterFields()
-    {
-        foreach (var f in GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
-            if (typeof(VolumeParameter).IsAssignableFrom(f.FieldType)) yield return f;
-    }
-
-    public void SetAllOverridesTo(bool state)
-    {
-        foreach (var f in ParameterFields())
-            if (f.GetValue(this) is VolumeParameter p) p.overrideState = state;
-    }
-
-    // A copied component holds copies of its parameters.
-    protected internal override void OnInstantiated()
-    {
-        base.OnInstantiated();
-        foreach (var f in ParameterFields())
-            if (f.GetValue(this) is VolumeParameter p) f.SetValue(this, p.Clone());
-    }
-}
-
-public abstract class VolumeParameter
-{
-    public bool overrideState { get; set; }
-    internal VolumeParameter Clone() => (VolumeParameter)MemberwiseClone();
-}
-
-public class VolumeParameter<T> : VolumeParameter
+public class VolumeParameter<T>
 {
     protected T m_Value;
 
-    public VolumeParameter() { }
-    protected VolumeParameter(T value, bool overrideState) { m_Value = value; this.overrideState = overrideState; }
+    protected VolumeParameter(T value) => m_Value = value;
 
-    public virtual T value { get => m_Value; set => m_Value = value; }
+    public T value { get => m_Value; set => m_Value = value; }
 
-    public void Override(T x) { overrideState = true; value = x; }
+    public void Override(T x) => value = x;
 }
 
 public class FloatParameter : VolumeParameter<float>
 {
-    public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
-}
-
-public class ClampedFloatParameter : FloatParameter
-{
-    public float min, max;
-
-    public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
-        : base(value, overrideState) { this.min = min; this.max = max; }
-
-    public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
+    public FloatParameter(float value, bool overrideState = false) : base(value) { }
 }
 
 public class Vector4Parameter : VolumeParameter<Vector4>
 {
-    public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value, overrideState) { }
+    public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value) { }
 }
