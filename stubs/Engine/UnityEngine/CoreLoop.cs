@@ -49,17 +49,14 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public partial struct Scene
-    {
-        public string name { get; internal set; }
-    }
+    public partial struct Scene { }
 
     public static partial class SceneManager
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static void LoadScene(string sceneName) =>
-            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
     }
 }

@@ -5,25 +5,18 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public partial struct RaycastHit
 {
     public float distance { get; set; }
-    public Vector3 point { get; set; }
     public Collider collider { get; set; }
-    public Transform transform => collider != null ? collider.transform : null;
 }
 
-public partial class Collider : Component
-{
-    public bool enabled { get; set; } = true;
-    public bool isTrigger { get; set; }
-}
+public partial class Collider : Component { }
 
 public partial class BoxCollider : Collider
 {
-    public Vector3 center { get; set; }
     public Vector3 size { get; set; } = Vector3.one;
 
     // Distance along the ray to where it enters the box (grown by radius), or null. A ray that starts
@@ -37,7 +30,7 @@ public partial class BoxCollider : Collider
         float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
         for (int i = 0; i < 3; i++)
         {
-            float lo = center[i] - half[i], hi = center[i] + half[i];
+            float lo = -half[i], hi = half[i];
             if (Mathf.Abs(d[i]) < 1e-9f)
             {
                 if (o[i] < lo || o[i] > hi) return null;
@@ -53,17 +46,15 @@ public partial class BoxCollider : Collider
 
 public static partial class Physics
 {
-    private static IEnumerable<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance,
-        int layerMask, QueryTriggerInteraction q)
+    private static IEnumerable<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask)
     {
         Vector3 dir = direction.normalized;
         foreach (BoxCollider box in Object.Live.OfType<BoxCollider>().ToArray())
         {
-            if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
-            if (box.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+            if (!box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
             float? t = box.Enter(origin, dir, radius);
             if (t.HasValue && t.Value <= maxDistance)
-                yield return new RaycastHit { distance = t.Value, point = origin + dir * t.Value, collider = box };
+                yield return new RaycastHit { distance = t.Value, collider = box };
         }
     }
 
@@ -75,17 +66,17 @@ public static partial class Physics
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Nearest(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        Nearest(Cast(origin, 0f, direction, maxDistance, layerMask), out hitInfo);
 
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Nearest(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        Nearest(Cast(origin, radius, direction, maxDistance, layerMask), out hitInfo);
 
     public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
         int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
         int n = 0;
-        foreach (RaycastHit hit in Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction))
+        foreach (RaycastHit hit in Cast(origin, radius, direction, maxDistance, layerMask))
         {
             if (n == results.Length) break;
             results[n++] = hit;
@@ -95,5 +86,5 @@ public static partial class Physics
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(start, 0f, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction).Any();
+        Cast(start, 0f, end - start, (end - start).magnitude, layerMask).Any();
 }
