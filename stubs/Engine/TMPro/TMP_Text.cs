@@ -5,13 +5,9 @@ namespace TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum TextAlignmentOptions
-{
-    TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-    BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-}
+public enum TextAlignmentOptions { TopLeft = 257 }
 
-public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+public enum TextOverflowModes { Overflow }
 
 public abstract class TMP_Text : MaskableGraphic
 {

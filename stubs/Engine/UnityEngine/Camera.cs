@@ -11,7 +11,7 @@ public sealed class Camera : Behaviour
     public float fieldOfView { get; set; } = 60f;
 }
 
-public enum LightType { Spot, Directional, Point }
+public enum LightType { Point = 2 }
 
 public sealed class Light : Behaviour
 {

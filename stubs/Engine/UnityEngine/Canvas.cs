@@ -2,7 +2,7 @@
 // rect corners and screen projection computed plainly; no layout or drawing.
 namespace UnityEngine;
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay, WorldSpace = 2 }
 
 public sealed class Canvas : Behaviour
 {
