@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Unity.Netcode;
 
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { UnreliableSequenced = 1, Reliable, ReliableSequenced }
 
 public struct FastBufferWriter : IDisposable
 {
@@ -19,7 +19,6 @@ public struct FastBufferWriter : IDisposable
     public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) =>
         b = new Buf { Data = new byte[size], Max = Math.Max(size, maxSize) };
 
-    public int Length => b.Length;
     public byte[] ToArray() => b.Data.AsSpan(0, b.Length).ToArray();
     public void Dispose() { }
 

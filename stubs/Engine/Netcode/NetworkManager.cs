@@ -44,12 +44,6 @@ public class NetworkManager : MonoBehaviour
 
     private void Awake() => Singleton = this;
 
-    private void OnDestroy()
-    {
-        Shutdown();
-        if (ReferenceEquals(Singleton, this)) Singleton = null;
-    }
-
     private ushort Port => NetworkConfig.NetworkTransport is UnityTransport t ? t.ConnectionData.Port : (ushort)0;
 
     // Listens on 127.0.0.1 at the transport's port; with no port (0) the host plays alone, with no socket.
