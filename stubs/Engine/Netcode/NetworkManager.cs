@@ -1,6 +1,6 @@
 // Stand-in for Unity Netcode's NetworkManager (Unity.Netcode.NetworkManager, NetworkConfig, NetworkSpawnManager):
-// a host or client session over plain TCP on 127.0.0.1. Socket threads only queue what arrives; messages,
-// connects and disconnects are handled on the main thread in Update.
+// a host or client session over plain TCP at the transport's address. Socket threads only queue what
+// arrives; messages, connects and disconnects are handled on the main thread in Update.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,24 +44,29 @@ public class NetworkManager : MonoBehaviour
 
     private void Awake() => Singleton = this;
 
-    private ushort Port => NetworkConfig.NetworkTransport is UnityTransport t ? t.ConnectionData.Port : (ushort)0;
+    private UnityTransport.ConnectionAddressData Connection =>
+        NetworkConfig.NetworkTransport is UnityTransport t ? t.ConnectionData : default;
 
-    // Listens on 127.0.0.1 at the transport's port; with no port (0) the host plays alone, with no socket.
+    // Listens at the transport's listen address (its address when none is set) and port; with no port (0) the
+    // host plays alone, with no socket.
     public bool StartHost()
     {
         if (IsListening) return false;
+        UnityTransport.ConnectionAddressData c = Connection;
         NetSession s;
-        try { s = NetSession.Host(Port); }
+        try { s = NetSession.Host(string.IsNullOrEmpty(c.ServerListenAddress) ? c.Address : c.ServerListenAddress, c.Port); }
         catch (SocketException) { return false; }
         Begin(s, true);
         return true;
     }
 
-    // Blocks until connected and told its client id (retrying ~5 s while the host is not up); false if never.
+    // Connects to the transport's address and port, blocking until told its client id (retrying ~5 s while
+    // the host is not up); false if never.
     public bool StartClient()
     {
         if (IsListening) return false;
-        NetSession s = NetSession.Join(Port);
+        UnityTransport.ConnectionAddressData c = Connection;
+        NetSession s = NetSession.Join(c.Address, c.Port);
         if (s == null) return false;
         Begin(s, false);
         return true;
@@ -142,17 +147,17 @@ internal sealed class NetSession
 
     private NetSession(bool server, ulong localId) { this.server = server; LocalId = localId; }
 
-    public static NetSession Host(ushort port)
+    public static NetSession Host(string address, ushort port)
     {
         var s = new NetSession(true, NetworkManager.ServerClientId);
         if (port == 0) return s;
-        s.listener = new TcpListener(IPAddress.Loopback, port);
+        s.listener = new TcpListener(IPAddress.Parse(address), port);
         s.listener.Start();
         Run(s.Accept);
         return s;
     }
 
-    public static NetSession Join(ushort port)
+    public static NetSession Join(string address, ushort port)
     {
         DateTime until = DateTime.UtcNow.AddSeconds(5);
         while (true)
@@ -160,7 +165,7 @@ internal sealed class NetSession
             var tcp = new TcpClient { NoDelay = true };
             try
             {
-                tcp.Connect(IPAddress.Loopback, port);
+                tcp.Connect(IPAddress.Parse(address), port);
                 NetworkStream st = tcp.GetStream();
                 st.ReadTimeout = 5000;
                 var s = new NetSession(false, new BinaryReader(st).ReadUInt64());

@@ -1,6 +1,6 @@
 // Stand-in for Unity Netcode's transport components (Unity.Netcode.NetworkTransport and
 // Unity.Netcode.Transports.UTP.UnityTransport): only the connection data. The TCP link itself is in
-// NetworkManager.cs and always uses 127.0.0.1; port 0 means no socket.
+// NetworkManager.cs and uses this address and port; port 0 means no socket.
 using UnityEngine;
 
 namespace Unity.Netcode
