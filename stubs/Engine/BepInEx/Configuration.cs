@@ -18,7 +18,7 @@ public class ConfigFile
     private readonly BepInPlugin _owner;
 
     public string ConfigFilePath { get; }
-    public bool SaveOnConfigSet { get; set; } = true;
+    public bool SaveOnConfigSet { get; } = true;
 
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
     {
@@ -54,7 +54,7 @@ public class ConfigFile
     {
         var slot = Find(section, key);
         if (slot?.Entry != null) return (ConfigEntry<T>)slot.Entry;
-        var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+        var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
         if (slot == null) _slots.Add(new Slot { Section = section, Key = key, Entry = entry });
         else
         {
@@ -93,18 +93,6 @@ public class ConfigFile
     private Slot Find(string section, string key) => _slots.Find(s => s.Section == section && s.Key == key);
 }
 
-public class ConfigDefinition
-{
-    public string Section { get; }
-    public string Key { get; }
-
-    public ConfigDefinition(string section, string key)
-    {
-        Section = section;
-        Key = key;
-    }
-}
-
 public class ConfigDescription
 {
     public string Description { get; }
@@ -120,17 +108,14 @@ public class ConfigDescription
 public abstract class ConfigEntryBase
 {
     public ConfigFile ConfigFile { get; }
-    public ConfigDefinition Definition { get; }
     public ConfigDescription Description { get; }
     public Type SettingType { get; }
     public object DefaultValue { get; }
-    public abstract object BoxedValue { get; set; }
+    public abstract object BoxedValue { get; }
 
-    protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-        object defaultValue, ConfigDescription configDescription)
+    protected internal ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription configDescription)
     {
         ConfigFile = configFile;
-        Definition = definition;
         SettingType = settingType;
         DefaultValue = defaultValue;
         Description = configDescription ?? new ConfigDescription("");
@@ -167,8 +152,8 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T _value;
 
-    internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
-        : base(configFile, definition, typeof(T), defaultValue, configDescription)
+    internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription configDescription)
+        : base(configFile, typeof(T), defaultValue, configDescription)
     {
         _value = Clamp(defaultValue);
     }
@@ -185,7 +170,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
         }
     }
 
-    public override object BoxedValue { get => Value; set => Value = (T)value; }
+    public override object BoxedValue => Value;
 
     internal override void SetClamped(object value) => _value = Clamp((T)value);
 
