@@ -5,28 +5,24 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem;
 
-public enum InputActionType { Value, Button, PassThrough }
+public enum InputActionType { Value, Button }
 
 public struct InputBinding
 {
     public string path { get; set; }
-    public string overridePath { get; set; }
-    public string effectivePath => overridePath ?? path;
+    public string effectivePath => path;
 }
 
 public sealed class InputAction
 {
     public struct CallbackContext
     {
-        public InputAction action { get; internal set; }
         public bool performed { get; internal set; }
-        public TValue ReadValue<TValue>() where TValue : struct => action.ReadValue<TValue>();
     }
 
     private readonly List<InputBinding> _bindings = new();
 
     public string name { get; }
-    public InputActionType type { get; }
     public IReadOnlyList<InputBinding> bindings => _bindings;
     public bool enabled { get; private set; }
 
@@ -36,7 +32,6 @@ public sealed class InputAction
         string interactions = null, string processors = null, string expectedControlType = null)
     {
         this.name = name;
-        this.type = type;
         if (binding != null) AddBinding(binding);
         InputSystem.AllActions.Add(this);
     }
@@ -56,7 +51,6 @@ public sealed class InputAction
 
     public TValue ReadValue<TValue>() where TValue : struct
     {
-        if (typeof(TValue) != typeof(Vector2)) return (TValue)(object)(IsPressed() ? 1f : 0f);
         if (enabled)
             foreach (var b in _bindings)
                 if (b.effectivePath != null && InputSystem.Vectors.TryGetValue(b.effectivePath, out var v)) return (TValue)(object)v;
@@ -70,7 +64,7 @@ public sealed class InputAction
         return false;
     }
 
-    internal void FirePerformed() => performed?.Invoke(new CallbackContext { action = this, performed = true });
+    internal void FirePerformed() => performed?.Invoke(new CallbackContext { performed = true });
 }
 
 // The real asset is a ScriptableObject holding action maps; this one holds its actions directly.

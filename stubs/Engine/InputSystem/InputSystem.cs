@@ -41,7 +41,7 @@ public class Mouse
 public static class InputControlPath
 {
     [Flags]
-    public enum HumanReadableStringOptions { None = 0, OmitDevice = 2, UseShortNames = 4 }
+    public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
     // "<Gamepad>/buttonNorth" -> "Button North [Gamepad]": each part gets capitals and spaces between its words.
     public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)
