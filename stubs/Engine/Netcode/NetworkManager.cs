@@ -47,14 +47,13 @@ public class NetworkManager : MonoBehaviour
     private UnityTransport.ConnectionAddressData Connection =>
         NetworkConfig.NetworkTransport is UnityTransport t ? t.ConnectionData : default;
 
-    // Listens at the transport's listen address (its address when none is set) and port; with no port (0) the
-    // host plays alone, with no socket.
+    // Listens at the transport's address and port; with no port (0) the host plays alone, with no socket.
     public bool StartHost()
     {
         if (IsListening) return false;
         UnityTransport.ConnectionAddressData c = Connection;
         NetSession s;
-        try { s = NetSession.Host(string.IsNullOrEmpty(c.ServerListenAddress) ? c.Address : c.ServerListenAddress, c.Port); }
+        try { s = NetSession.Host(c.Address, c.Port); }
         catch (SocketException) { return false; }
         Begin(s, true);
         return true;

@@ -16,12 +16,11 @@ namespace Unity.Netcode.Transports.UTP
         {
             public string Address;
             public ushort Port;
-            public string ServerListenAddress;
         }
 
         public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1" };
 
-        public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null) =>
-            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
+        public void SetConnectionData(string ipv4Address, ushort port) =>
+            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port };
     }
 }

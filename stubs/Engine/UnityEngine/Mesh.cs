@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 public sealed class Mesh : Object
 {
-    private Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
+    private Vector3[] _vertices = new Vector3[0];
     private int[] _triangles = new int[0];
 
     public Bounds bounds { get; set; }
@@ -19,20 +19,8 @@ public sealed class Mesh : Object
     public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
     public void SetTriangles(List<int> triangles, int submesh) { _triangles = triangles.ToArray(); RecalculateBounds(); }
 
-    // Per-vertex normals: the sum of the area-weighted face normals (clockwise winding faces out) of every
-    // triangle that uses the vertex, normalized.
-    public void RecalculateNormals()
-    {
-        var n = new Vector3[_vertices.Length];
-        for (int i = 0; i + 2 < _triangles.Length; i += 3)
-        {
-            int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-            Vector3 f = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-            n[a] += f; n[b] += f; n[c] += f;
-        }
-        for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-        _normals = n;
-    }
+    // Nothing is lit or drawn here, so there are no normals to keep.
+    public void RecalculateNormals() { }
 
     public void RecalculateBounds()
     {
