@@ -198,8 +198,8 @@ internal static class CameraRig
         _minZoom = minZoom;
         _maxZoom = maxZoom;
 
-        // SpectateEnemies owns the zoom unless told otherwise.
-        if (isEnemy && !cfg.SEOverrideZoom.Value)
+        // SpectateEnemies owns the zoom unless told otherwise and this plug-in's zoom is on, as its keys do.
+        if (isEnemy && (!cfg.SEOverrideZoom.Value || !cfg.Zoom.Value))
         {
             _active = false;
             return;

@@ -5,8 +5,10 @@ namespace RefinedSpectating;
 // A periodic log line of figures nothing else shows, for testing with 9. Debug / DebugLog on.
 internal static class DiagnosticsTelemetry
 {
-    // Added to by every catch in the plug-in, so a failing feature shows here even after its
-    // warnings have scrolled away.
+    // Added to by the catches around each feature's running work (frame updates, key actions, message
+    // handlers), so a failing feature shows here even after its warnings have scrolled away. Catches that
+    // drop a malformed packet, fall back quietly, or report a one-time set-up failure (patches, the ghost
+    // shape) leave it alone.
     public static int Errors;
 
     // Unscaled, so the line keeps coming while the game is paused.

@@ -88,6 +88,15 @@ public class SpectateEnemiesTests
             Assert.Equal(4.0, before, 0.05);
             Assert.Equal(5.0, after, 0.05);
         }
+
+        // This plug-in's zoom off (UseThisZoom still on): its zoom keys move its own camera and zoom level.
+        using (var game = new GameProcess(Camera + "Zoom = false\n", "--spectate-enemies"))
+        {
+            game.Send("kill 0\nenemy 500 Giant 9 0 8 4\nframes 2\npress <Keyboard>/x\nframes 2");
+            string s = game.Screen("press <Keyboard>/pageDown\nframes 2");
+            Assert.Equal(5.0, Distance(s, Giant), 0.05);
+            Assert.Contains(@"\nZoom : 1.3x\n", s);
+        }
     }
 
     // As GameProcess.Screen, which can cut the print short: it takes Output before waiting for "== end".
