@@ -85,7 +85,7 @@ internal static class Program
         var host = new GameObject(type.FullName) { hideFlags = HideFlags.HideAndDontSave };
         var plugin = (BaseUnityPlugin)host.AddComponent(type);
         var meta = type.GetCustomAttribute<BepInPlugin>();
-        Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Instance = plugin, Metadata = meta };
+        Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Instance = plugin };
     }
 
     private static void Frames(int n)

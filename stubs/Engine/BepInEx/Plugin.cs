@@ -41,7 +41,6 @@ public static class Paths
 
 public class PluginInfo
 {
-    public BepInPlugin Metadata { get; internal set; }
     public BaseUnityPlugin Instance { get; internal set; }
 }
 
