@@ -18,7 +18,6 @@ public class ConfigFile
     private readonly BepInPlugin _owner;
 
     public string ConfigFilePath { get; }
-    public bool SaveOnConfigSet { get; } = true;
 
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
     {
@@ -62,7 +61,7 @@ public class ConfigFile
             entry.SetSerializedValue(slot.Text);
             slot.Text = null;
         }
-        if (SaveOnConfigSet) Save();
+        Save();
         return entry;
     }
 
@@ -85,10 +84,8 @@ public class ConfigFile
         File.WriteAllText(ConfigFilePath, sb.ToString());
     }
 
-    internal void OnSettingChanged()
-    {
-        if (SaveOnConfigSet) Save();
-    }
+    // Every change is saved, as with BepInEx's default SaveOnConfigSet.
+    internal void OnSettingChanged() => Save();
 
     private Slot Find(string section, string key) => _slots.Find(s => s.Section == section && s.Key == key);
 }
