@@ -218,7 +218,8 @@ namespace RefinedSpectating
             {
                 if (!pair.Value.Seen)
                 {
-                    pair.Value.Set("");
+                    // The tint stays, so the text fades out in the color it was shown in.
+                    pair.Value.Set("", Tint);
                     pair.Value.Tick();
                 }
                 if (pair.Key == null || pair.Value.Dead)
