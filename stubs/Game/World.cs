@@ -88,11 +88,8 @@ internal static class World
             var voice = new GameObject("Voice", typeof(AudioSource), typeof(AudioReverbFilter), typeof(AudioEchoFilter),
                 typeof(AudioHighPassFilter), typeof(AudioLowPassFilter));
             voice.transform.SetParent(body.transform, false);
-            voice.GetComponent<AudioReverbFilter>().enabled = false;
-            voice.GetComponent<AudioEchoFilter>().enabled = false;
-            voice.GetComponent<AudioHighPassFilter>().enabled = false;
-            voice.GetComponent<AudioLowPassFilter>().cutoffFrequency = 20000f;
             p.currentVoiceChatAudioSource = voice.GetComponent<AudioSource>();
+            p.SetVoiceEffects();
         }
         Round.allPlayerScripts = players;
         GameNetworkManager.Instance.localPlayerController = players[(int)localClient];

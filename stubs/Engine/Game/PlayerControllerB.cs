@@ -106,7 +106,7 @@ public class PlayerControllerB : NetworkBehaviour
     }
 
     // The game's voice effects for this player: a dead player inside the facility keeps its reverb and echo.
-    private void SetVoiceEffects()
+    internal void SetVoiceEffects()
     {
         GameObject voice = currentVoiceChatAudioSource.gameObject;
         voice.GetComponent<AudioReverbFilter>().enabled = isPlayerDead && isInsideFactory;
