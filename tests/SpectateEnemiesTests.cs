@@ -99,7 +99,6 @@ public class SpectateEnemiesTests
         }
     }
 
-    // As GameProcess.Screen, which can cut the print short: it takes Output before waiting for "== end".
     // The spectate camera's distance from a point, read from the screen's "camera (x, y, z)" line.
     private static double Distance(string screen, float[] to)
     {

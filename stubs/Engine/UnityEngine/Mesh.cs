@@ -120,7 +120,7 @@ public partial class GameObject
         return m;
     }
 
-    // Unit cube centred on the origin: 4 vertices per face so each face has its own flat normal.
+    // Unit cube centred on the origin: 4 vertices per face, 24 in all, as Unity's built-in cube has.
     private static Mesh MakeCube()
     {
         var v = new List<Vector3>();
