@@ -4,8 +4,6 @@ using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
-using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace RefinedSpectating;

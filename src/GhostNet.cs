@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

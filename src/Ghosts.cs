@@ -1,26 +1,12 @@
 namespace RefinedSpectating;
 
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalCompanyInputUtils.Api;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using TMPro;
-using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
-using Unity.Profiling;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.Rendering.HighDefinition;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 // The world-space markers a dead player sees where other freecam-spectating
 // players are: a ball and an arrow pointing where they look, with a name tag.

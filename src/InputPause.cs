@@ -1,21 +1,7 @@
 namespace RefinedSpectating;
 
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalCompanyInputUtils.Api;
 using System.Collections.Generic;
-using TMPro;
-using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
-using Unity.Profiling;
-using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Rendering.HighDefinition;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 /// <summary>
 /// Keeps the game's ActivateItem action disabled while at least one reason is active.

@@ -1,20 +1,7 @@
 namespace RefinedSpectating;
 
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
 using LethalCompanyInputUtils.Api;
-using TMPro;
-using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
-using Unity.Profiling;
-using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Rendering.HighDefinition;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 /// <summary>
 /// LcInputActions makes each attributed property an action players can rebind in-game; the paths

@@ -1,21 +1,11 @@
 namespace RefinedSpectating;
 
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
 using HarmonyLib;
-using LethalCompanyInputUtils.Api;
 using System;
-using TMPro;
-using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
-using Unity.Profiling;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 
 [BepInPlugin("gardero.RefinedSpectating", "Refined Spectating", "2.0.1")]
