@@ -103,10 +103,10 @@ internal static class GhostNet
         _nextSend = now + SendGap;
 
         // The spectate camera pose, which during a freecam is the freecam pose.
-        var direct = round.spectateCamera.transform;
+        var cam = round.spectateCamera.transform;
         try
         {
-            Send(net, direct.position, direct.rotation);
+            Send(net, cam.position, cam.rotation);
         }
         catch (Exception e)
         {

@@ -255,7 +255,7 @@ internal static class Ghosts
     {
         try
         {
-            PlayerControllerBRef(out Canvas canvas);
+            NameTemplate(out Canvas canvas);
             if (canvas == null) return;
 
             // The template belongs to a live player, so its hidden children and faded groups are
@@ -302,7 +302,7 @@ internal static class Ghosts
         }
     }
 
-    private static void PlayerControllerBRef(out Canvas canvas)
+    private static void NameTemplate(out Canvas canvas)
     {
         canvas = null;
         var start = StartOfRound.Instance;

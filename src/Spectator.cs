@@ -137,7 +137,7 @@ namespace RefinedSpectating
 
             WatchState mine = SpectateNet.Mine;
             var boxes = Boxes(hud);
-            bool might = Plugin.Cfg.Enabled.Value && Plugin.Cfg.WatchingTooLabel.Value
+            bool showLabels = Plugin.Cfg.Enabled.Value && Plugin.Cfg.WatchingTooLabel.Value
                          && me.isPlayerDead && boxes != null;
 
             // Marked again below for every portrait still on screen.
@@ -148,7 +148,7 @@ namespace RefinedSpectating
                 f.Seen = false;
             }
 
-            if (might)
+            if (showLabels)
             {
                 foreach (var pair in boxes)
                 {
@@ -199,9 +199,9 @@ namespace RefinedSpectating
                     {
                         // -1 when the player is not in the table. Others never holds a negative
                         // key, so no label is shown.
-                        int circle = System.Array.IndexOf(round.allPlayerScripts, player);
+                        int index = System.Array.IndexOf(round.allPlayerScripts, player);
                         WatchState theirs;
-                        if (SpectateNet.Others.TryGetValue(circle, out theirs) && theirs.SameTarget(mine))
+                        if (SpectateNet.Others.TryGetValue(index, out theirs) && theirs.SameTarget(mine))
                         {
                             want = "Watching " + SpectateNet.Describe(theirs) + " too";
                         }
