@@ -40,7 +40,7 @@ internal static class CameraRig
     private static UnityEngine.Camera _fovCam;
     private static float _zoomTarget = 1f;
     private static float _zoom = 1f;
-    private static float _distance = 1.3f;
+    private static float _distance = PlayerBaseDistance;
     private static float _minZoom = 1f;
     private static float _maxZoom = 4f;
     private static float _fovBase = -1f;

@@ -126,8 +126,8 @@ internal static class GhostNet
         if (net.IsServer)
         {
             // The host is both sender and relay, so its pose goes straight to the clients.
-            // ServerClientId is 0, so except: 0 excludes nobody that Relay would not skip anyway.
-            Relay(net, SpectateNet.LocalIndex(), pos, rot, except: 0);
+            // Relay skips the host anyway, so excepting it excludes nobody else.
+            Relay(net, SpectateNet.LocalIndex(), pos, rot, except: NetworkManager.ServerClientId);
             return;
         }
 

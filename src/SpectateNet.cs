@@ -207,16 +207,15 @@ namespace RefinedSpectating
             // under its own slot.
             if (nm.IsServer)
             {
-                Relay(nm, LocalIndex(), s, except: 0);
+                Relay(nm, LocalIndex(), s, except: NetworkManager.ServerClientId);
                 return;
             }
             using (var w = new FastBufferWriter(64, Allocator.Temp))
             {
                 w.WriteValueSafe(Format);
                 WriteBody(w, s);
-                // Client id 0 is the host. Reliable delivery keeps a changed answer from being
-                // lost between heartbeats.
-                nm.CustomMessagingManager.SendNamedMessage(ToHost, 0, w, NetworkDelivery.Reliable);
+                // Reliable delivery keeps a changed answer from being lost between heartbeats.
+                nm.CustomMessagingManager.SendNamedMessage(ToHost, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
                 MessagesOut++;
             }
         }
