@@ -1,4 +1,5 @@
-// Jobs 1-5, 15-17 run from the start: settings in the config file, typed commands, the screen print and log read back.
+// Loading, settings, the camera and the debug options, run from the start: settings in the config file, typed
+// commands, the screen print and log read back.
 using System;
 using System.Globalization;
 using System.IO;

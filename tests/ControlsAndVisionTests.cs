@@ -1,4 +1,4 @@
-// Jobs 6 to 10 and 13, each played from the start with a player's keys and settings, read off the screen print.
+// Controls, vision, freecam and voices, each played from the start with a player's keys and settings, read off the screen print.
 using System.Globalization;
 using System.Linq;
 using System.Numerics;

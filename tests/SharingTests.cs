@@ -1,4 +1,4 @@
-// Jobs 11 ("Watching too" label) and 12 (freecam ghosts): each player is its own game process, a host and
+// The "Watching too" label and freecam ghosts: each player is its own game process, a host and
 // clients on a loopback port, every process built from the same commands and run for the same seconds.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Job 14: SpectateEnemies installed next to the plug-in (the game started with --spectate-enemies).
+// SpectateEnemies installed next to the plug-in (the game started with --spectate-enemies).
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -8,7 +8,7 @@ namespace RefinedSpectating.Tests;
 
 public class SpectateEnemiesTests
 {
-    private const string Camera = "[2. Camera]\nCameraHeight = 0\nSmoothCamera = false\n";
+    private const string CameraSettings = "[2. Camera]\nCameraHeight = 0\nSmoothCamera = false\n";
     // Players stand at x = 0 (Alice, the local one), 3 (Carl), 6 (Dana), 9 (Evan); enemies are watched from -z.
     private const string Enemies = "enemy 500 Giant 9 0 8 4\nenemy 501 Bug 20 0 8 1\nenemy 502 Dog 30 0 8 2";
     private static readonly float[] Giant = { 9f, 2f, 8f }, Bug = { 20f, 0.5f, 8f };
@@ -16,7 +16,7 @@ public class SpectateEnemiesTests
     [Fact]
     public void SpectateEnemiesWorksAlongside()
     {
-        using (var game = new GameProcess(Camera, "--spectate-enemies"))
+        using (var game = new GameProcess(CameraSettings, "--spectate-enemies"))
         {
             game.WaitFor("SpectateEnemies found (zoom: ok, flashlight: ok, enemy list: ok, switch back: ok).");
 
@@ -77,7 +77,7 @@ public class SpectateEnemiesTests
         }
 
         // UseThisZoom and DisableFlashlight off: its zoom keys and flashlight are its own again.
-        using (var game = new GameProcess(Camera + "[5. SpectateEnemies]\nUseThisZoom = false\nDisableFlashlight = false\n", "--spectate-enemies"))
+        using (var game = new GameProcess(CameraSettings + "[5. SpectateEnemies]\nUseThisZoom = false\nDisableFlashlight = false\n", "--spectate-enemies"))
         {
             string s = game.Screen("kill 0\nenemy 500 Giant 9 0 8 4\nframes 2");
             Assert.Contains(@"\nFlashlight : [Right Button]\n", s);
@@ -90,7 +90,7 @@ public class SpectateEnemiesTests
         }
 
         // This plug-in's zoom off (UseThisZoom still on): its zoom keys move its own camera and zoom level.
-        using (var game = new GameProcess(Camera + "Zoom = false\n", "--spectate-enemies"))
+        using (var game = new GameProcess(CameraSettings + "Zoom = false\n", "--spectate-enemies"))
         {
             game.Send("kill 0\nenemy 500 Giant 9 0 8 4\nframes 2\npress <Keyboard>/x\nframes 2");
             string s = game.Screen("press <Keyboard>/pageDown\nframes 2");
