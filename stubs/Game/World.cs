@@ -37,8 +37,7 @@ internal static class World
 
     public static void Build(ulong localClient)
     {
-        var roundObject = new GameObject("StartOfRound");
-        Round = roundObject.AddComponent<StartOfRound>();
+        Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         var cam = new GameObject("SpectateCamera").AddComponent<Camera>();
         cam.fieldOfView = GameFov;

@@ -1,5 +1,5 @@
-// Stand-in for Unity's Input System entry points (UnityEngine.InputSystem.InputSystem, Mouse, InputControlPath,
-// Controls.Vector2Control). There are no devices: the stand-in-only PressPath/ReleasePath/SetVector below replace
+// Stand-in for Unity's Input System entry points (UnityEngine.InputSystem.InputSystem, Mouse,
+// InputControlPath). There are no devices: the stand-in-only PressPath/ReleasePath/SetVector below replace
 // them, holding control state by path (case-insensitive) for every action.
 using System;
 using System.Collections.Generic;

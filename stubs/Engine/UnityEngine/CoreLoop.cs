@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static partial class Time
+    public static class Time
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
@@ -15,7 +15,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public static partial class Application
+    public static class Application
     {
         public delegate void UnityAction();
         public static event UnityAction onBeforeRender;
@@ -51,9 +51,9 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single }
 
-    public partial struct Scene { }
+    public struct Scene { }
 
-    public static partial class SceneManager
+    public static class SceneManager
     {
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static void LoadScene(string sceneName) =>

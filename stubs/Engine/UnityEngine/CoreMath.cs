@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine;
 
-public static partial class Mathf
+public static class Mathf
 {
     public const float PI = MathF.PI;
     public const float Deg2Rad = PI / 180f;
@@ -50,7 +50,7 @@ public static partial class Mathf
     }
 }
 
-public partial struct Vector2
+public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -61,7 +61,7 @@ public partial struct Vector2
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
 }
 
-public partial struct Vector3
+public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -102,7 +102,7 @@ public partial struct Vector3
     public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
 }
 
-public partial struct Vector4
+public struct Vector4
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -110,7 +110,7 @@ public partial struct Vector4
     public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2}, {w:F2})");
 }
 
-public partial struct Quaternion
+public struct Quaternion
 {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -212,7 +212,7 @@ public partial struct Quaternion
     }
 }
 
-public partial struct Color
+public struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -233,7 +233,7 @@ public partial struct Color
     }
 }
 
-public partial struct Bounds
+public struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }

@@ -7,9 +7,9 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-public partial class Object
+public class Object
 {
     // Every live object, in creation order; Resources.FindObjectsOfTypeAll and the frame loop read it.
     internal static readonly List<Object> Live = new();
@@ -114,7 +114,7 @@ public partial class Object
         Live.OfType<T>().Where(o => o is not Component c || c.gameObject.activeInHierarchy).ToArray();
 }
 
-public static partial class Resources
+public static class Resources
 {
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
 }
@@ -187,7 +187,7 @@ public partial class GameObject : Object
     }
 }
 
-public partial class Component : Object
+public class Component : Object
 {
     internal GameObject _gameObject;
     public GameObject gameObject => _gameObject;
@@ -200,12 +200,12 @@ public partial class Component : Object
     public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
 }
 
-public partial class Behaviour : Component
+public class Behaviour : Component
 {
     public bool enabled { get; set; } = true;
 }
 
-public partial class MonoBehaviour : Behaviour
+public class MonoBehaviour : Behaviour
 {
     private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
     internal bool _started;
@@ -228,7 +228,7 @@ public partial class MonoBehaviour : Behaviour
     }
 }
 
-public partial class Transform : Component
+public class Transform : Component
 {
     internal Transform _parent;
     internal List<Transform> _children = new();

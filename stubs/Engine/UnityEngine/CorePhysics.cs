@@ -7,15 +7,15 @@ namespace UnityEngine;
 
 public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
-public partial struct RaycastHit
+public struct RaycastHit
 {
     public float distance { get; set; }
     public Collider collider { get; set; }
 }
 
-public partial class Collider : Component { }
+public class Collider : Component { }
 
-public partial class BoxCollider : Collider
+public class BoxCollider : Collider
 {
     public Vector3 size { get; set; } = Vector3.one;
 
@@ -44,7 +44,7 @@ public partial class BoxCollider : Collider
     }
 }
 
-public static partial class Physics
+public static class Physics
 {
     private static IEnumerable<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask)
     {
